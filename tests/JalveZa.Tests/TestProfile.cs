@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+// ProxySettings, PlaybackSettings and the licence state are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BrivoLio.Windows.Tests
+{
+    internal static class TestProfile
+    {
+        /// <summary>The fresh folder that stands for the user's profile in this test run.</summary>
+        public static string ConfigHome { get; private set; }
+
+        /// <summary>The app's own folder inside the profile, where it keeps its files.</summary>
+        public static string AppFolder
+        {
+            get { return Path.Combine(ConfigHome, "JalveZa"); }
+        }
+
+        /// <summary>
+        /// Runs before any test: SpecialFolder.ApplicationData resolves to $XDG_CONFIG_HOME on Linux,
+        /// and only when that folder exists, so the app never touches the real profile.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            ConfigHome = Path.Combine(Path.GetTempPath(), "jalveza-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ConfigHome);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        }
+    }
+}
