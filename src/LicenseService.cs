@@ -12,7 +12,8 @@ namespace BrivoLio.Windows
 {
 internal static class LicenseService
 {
-	private const string ApiBase = "https://license-server.example";
+	// JALVEZA_LICENSE_API, when set, points the app at another licence server.
+	private static readonly string ApiBase = (Environment.GetEnvironmentVariable("JALVEZA_LICENSE_API") ?? "https://license-server.example");
 	private const int TrialDays = 7;
 	/// <summary>
 	/// 259200 seconds is 3 days: a valid token older than this since the last online activation

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using BrivoLio.Windows.Stubs;
 using Xunit;
 
 // ProxySettings, PlaybackSettings and the licence state are process-wide, so tests run one at a time.
@@ -12,6 +13,9 @@ namespace BrivoLio.Windows.Tests
     {
         /// <summary>The fresh folder that stands for the user's profile in this test run.</summary>
         public static string ConfigHome { get; private set; }
+
+        /// <summary>The refusing licence stand-in that LicenseService talks to in this test run.</summary>
+        public static LicenseServer LicenseServer { get; private set; }
 
         /// <summary>The app's own folder inside the profile, where it keeps its files.</summary>
         public static string AppFolder
@@ -29,6 +33,9 @@ namespace BrivoLio.Windows.Tests
             ConfigHome = Path.Combine(Path.GetTempPath(), "jalveza-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigHome);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            // Set before LicenseService is first touched, since its ApiBase is read once.
+            LicenseServer = new LicenseServer();
+            Environment.SetEnvironmentVariable("JALVEZA_LICENSE_API", LicenseServer.BaseUrl);
         }
     }
 }
