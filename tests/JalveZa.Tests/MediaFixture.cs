@@ -36,7 +36,7 @@ namespace BrivoLio.Windows.Tests
             VideoPath = Path.Combine(videos, "clip.mp4");
             Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=3",
                 "-f", "lavfi", "-i", "sine=frequency=440:duration=3", "-c:v", "libx264", "-preset", "ultrafast",
-                "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", VideoPath);
+                "-g", "5", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", VideoPath);
             SubtitlePath = Path.Combine(videos, "clip.en.srt");
             File.WriteAllText(SubtitlePath, "1\n00:00:00,000 --> 00:00:02,000\nHello\n");
             File.WriteAllText(Path.Combine(videos, "notes.txt"), "notes\n");
