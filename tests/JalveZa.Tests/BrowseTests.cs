@@ -26,7 +26,7 @@ namespace BrivoLio.Windows.Tests
             {
                 List<DavEntry> root = await client.ListAsync(ServerStore.NormalizeBaseUrl(_media.BaseUrl), CancellationToken.None);
 
-                Assert.Equal(new[] { "Music", "My Videos", "about.txt" }, root.Select(e => e.Name));
+                Assert.Equal(new[] { "Music", "My Videos", "about.txt", "movie.iso" }, root.Select(e => e.Name));
                 DavEntry folder = root[1];
                 Assert.True(folder.IsDirectory);
                 Assert.Equal("目录", folder.Kind);
@@ -34,6 +34,8 @@ namespace BrivoLio.Windows.Tests
                 Assert.Equal(_media.BaseUrl + "My%20Videos/", folder.Url);
                 Assert.Equal("文件", root[2].Kind);
                 Assert.Equal(11, root[2].Size);
+                Assert.Equal("ISO", root[3].Kind);
+                Assert.True(root[3].IsPlayable);
 
                 List<DavEntry> videos = await client.ListAsync(folder.Url, CancellationToken.None);
 

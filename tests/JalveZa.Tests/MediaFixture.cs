@@ -23,12 +23,14 @@ namespace BrivoLio.Windows.Tests
         public const string User = "tester";
         public const string Password = "s3cret pass";
 
+        private readonly string _folder;
         private readonly Process _rclone;
         private readonly StringBuilder _rcloneLog = new StringBuilder();
 
         public MediaFixture()
         {
-            Root = Path.Combine(Path.GetTempPath(), "jalveza-media-" + Guid.NewGuid().ToString("N"));
+            _folder = Path.Combine(Path.GetTempPath(), "jalveza-media-" + Guid.NewGuid().ToString("N"));
+            Root = Path.Combine(_folder, "served");
             string videos = Directory.CreateDirectory(Path.Combine(Root, "My Videos")).FullName;
             string music = Directory.CreateDirectory(Path.Combine(Root, "Music")).FullName;
             File.WriteAllText(Path.Combine(Root, "about.txt"), "test media\n");
@@ -42,6 +44,25 @@ namespace BrivoLio.Windows.Tests
             File.WriteAllText(Path.Combine(videos, "notes.txt"), "notes\n");
             AudioPath = Path.Combine(music, "tone.mp3");
             Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "sine=frequency=440:duration=2", "-c:a", "libmp3lame", AudioPath);
+
+            // A Blu-ray-like disc: BDMV/STREAM with two M2TS files (the larger h264 with ac3) and an
+            // empty CERTIFICATE folder, packed as ISO9660/Joliet with UDF; and an image with no video.
+            string disc = Path.Combine(_folder, "disc");
+            string stream = Directory.CreateDirectory(Path.Combine(disc, "BDMV", "STREAM")).FullName;
+            Directory.CreateDirectory(Path.Combine(disc, "CERTIFICATE"));
+            DiscVideoPath = Path.Combine(stream, "00000.m2ts");
+            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=3",
+                "-f", "lavfi", "-i", "sine=frequency=440:duration=3", "-c:v", "libx264", "-preset", "ultrafast",
+                "-g", "5", "-pix_fmt", "yuv420p", "-c:a", "ac3", "-shortest", "-f", "mpegts", "-mpegts_m2ts_mode", "1", DiscVideoPath);
+            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=1",
+                "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-f", "mpegts", "-mpegts_m2ts_mode", "1",
+                Path.Combine(stream, "00001.m2ts"));
+            DiscImagePath = Path.Combine(Root, "movie.iso");
+            Run("genisoimage", "-quiet", "-udf", "-J", "-R", "-o", DiscImagePath, disc);
+            string noVideo = Directory.CreateDirectory(Path.Combine(_folder, "novideo")).FullName;
+            File.WriteAllText(Path.Combine(noVideo, "readme.txt"), "no video here\n");
+            EmptyImagePath = Path.Combine(_folder, "novideo.iso");
+            Run("genisoimage", "-quiet", "-udf", "-J", "-R", "-o", EmptyImagePath, noVideo);
 
             int port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port + "/";
@@ -70,6 +91,15 @@ namespace BrivoLio.Windows.Tests
         public string VideoPath { get; private set; }
         public string SubtitlePath { get; private set; }
         public string AudioPath { get; private set; }
+
+        /// <summary>The larger M2TS file as it stands inside the disc image.</summary>
+        public string DiscVideoPath { get; private set; }
+
+        /// <summary>The disc image, served as movie.iso at the WebDAV root too.</summary>
+        public string DiscImagePath { get; private set; }
+
+        /// <summary>An image with no video in it (not served).</summary>
+        public string EmptyImagePath { get; private set; }
 
         /// <summary>Absolute, escaped WebDAV address of a file under Root, given by its relative path.</summary>
         public string UrlOf(string relativePath)
@@ -135,7 +165,7 @@ namespace BrivoLio.Windows.Tests
             catch (InvalidOperationException)
             {
             }
-            try { Directory.Delete(Root, true); } catch (IOException) { }
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
     }
 }
