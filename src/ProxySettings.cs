@@ -32,7 +32,7 @@ namespace BrivoLio.Windows {
     }
 
     internal static class ProxySettings {
-        private const string DefaultBypassPattern = @"^(localhost|127\..*|10\..*|192\.168\..*|172\.(1[6-9]|2[0-9]|3[01])\..*)$";
+        private const string DefaultBypassPattern = @"^([a-z][a-z0-9+.-]*://)?(localhost|127\..*|10\..*|192\.168\..*|172\.(1[6-9]|2[0-9]|3[01])\..*)(:\d+)?$";
         private static readonly string FilePath = BuildFilePath();
         private static bool _loaded;
 
@@ -142,7 +142,7 @@ namespace BrivoLio.Windows {
                     web.BypassProxyOnLocal = true;
                     if (BypassLan) {
                         // WebProxy treats each bypass entry as a regular expression matched
-                        // against the host.
+                        // against "scheme://host[:port]", so the pattern allows both around the host.
                         web.BypassList = new[] { DefaultBypassPattern };
                     }
                     if (!string.IsNullOrEmpty(Username)) {
