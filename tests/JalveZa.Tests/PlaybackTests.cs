@@ -89,6 +89,10 @@ namespace BrivoLio.Windows.Tests
                 MpvTrack subtitle = subtitles.Last();
                 Assert.True(subtitle.External);
                 Assert.True(subtitle.Selected);
+                player.SetSubtitleOff();
+                Assert.DoesNotContain(player.GetTracks(), t => t.Type == "sub" && t.Selected);
+                player.SetSubtitleTrack(subtitle.Id);
+                Assert.Equal(subtitle.Id, player.GetTracks().Single(t => t.Type == "sub" && t.Selected).Id);
 
                 player.PlayPause();
                 Assert.True(player.IsPaused);
