@@ -167,7 +167,8 @@ namespace BrivoLio.Windows
             // ffmpeg 网络协议直接读环境变量 http_proxy/HTTP_PROXY（解析、ISO 拉取都吃这个），必须同步。
             Environment.SetEnvironmentVariable("http_proxy", string.IsNullOrEmpty(proxy) ? null : proxy);
             Environment.SetEnvironmentVariable("HTTP_PROXY", string.IsNullOrEmpty(proxy) ? null : proxy);
-            if (!string.IsNullOrEmpty(httpHeaders)) SetProperty("http-header-fields", httpHeaders);
+            // Set on every load too, so a source with no headers does not send the previous file's.
+            SetProperty("http-header-fields", httpHeaders ?? string.Empty);
             // Unpausing before loadfile makes a file opened while paused start playing.
             SetProperty("pause", "no");
             Command("loadfile \"" + EscapePath(source) + "\"");

@@ -201,7 +201,7 @@ namespace BrivoLio.Windows {
             if (BypassLan && IsPrivateHost(target.Host)) {
                 return string.Empty;
             }
-            var authority = Host + ":" + Port;
+            var authority = BuildProxyUri().Host + ":" + Port;
             if (!string.IsNullOrEmpty(Username)) {
                 // User name and password are percent-escaped so ":" or "@" inside them does not
                 // break the "user:pass@host:port" form, e.g. "a@b" becomes "a%40b".
@@ -248,7 +248,8 @@ namespace BrivoLio.Windows {
         }
 
         private static Uri BuildProxyUri() {
-            return new Uri("http://" + Host + ":" + Port);
+            // UriBuilder puts brackets around a bare IPv6 address such as "::1".
+            return new UriBuilder("http", Host, Port).Uri;
         }
 
         private static string NormalizeHost(string host) {
@@ -257,13 +258,20 @@ namespace BrivoLio.Windows {
             if (schemeIndex >= 0) {
                 cleaned = cleaned.Substring(schemeIndex + 3);
             }
-            return cleaned.TrimEnd('/');
+            cleaned = cleaned.TrimEnd('/');
+            // A port typed into the host field is dropped, since the port field gives it; a bare
+            // IPv6 address has more than one colon and is kept whole.
+            var colon = cleaned.LastIndexOf(':');
+            if (colon > 0 && (cleaned.IndexOf(':') == colon || cleaned[colon - 1] == ']')) {
+                cleaned = cleaned.Substring(0, colon);
+            }
+            return cleaned;
         }
 
         private static void Apply(ProxyConfig config) {
             // Unknown stored numbers fall back to Direct instead of failing.
             Mode = config.Mode == 1 ? ProxyMode.System : config.Mode == 2 ? ProxyMode.Manual : ProxyMode.Direct;
-            Host = string.IsNullOrWhiteSpace(config.Host) ? "127.0.0.1" : config.Host.Trim();
+            Host = string.IsNullOrWhiteSpace(config.Host) ? "127.0.0.1" : NormalizeHost(config.Host);
             // An out-of-range stored port is replaced with the 7890 default.
             Port = config.Port >= 1 && config.Port <= 65535 ? config.Port : 7890;
             Username = config.Username ?? string.Empty;

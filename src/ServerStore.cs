@@ -77,6 +77,10 @@ namespace BrivoLio.Windows {
         /// </summary>
         private readonly object _sync = new object();
 
+        // Set when the last Load could not read an existing file, so Upsert and Delete do not
+        // write a list that lacks the stored servers.
+        private Exception _loadError;
+
         public ServerStore() {
             var folder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -88,6 +92,7 @@ namespace BrivoLio.Windows {
 
         public List<Server> Load() {
             lock (_sync) {
+                _loadError = null;
                 try {
                     if (!File.Exists(_path)) {
                         return new List<Server>();
@@ -98,11 +103,12 @@ namespace BrivoLio.Windows {
                     }
                     var serializer = new DataContractJsonSerializer(typeof(List<Server>));
                     using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(json))) {
-                        // A missing, blank or unreadable file gives an empty list, so a later Save
-                        // would replace a corrupt file with that list.
+                        // A missing, blank or unreadable file gives an empty list; Upsert and
+                        // Delete refuse to save over a file that could not be read.
                         return (List<Server>)(serializer.ReadObject(ms) ?? new List<Server>());
                     }
-                } catch {
+                } catch (Exception error) {
+                    _loadError = error;
                     return new List<Server>();
                 }
             }
@@ -147,6 +153,9 @@ namespace BrivoLio.Windows {
                 return;
             }
             var items = Load();
+            if (_loadError != null) {
+                throw new IOException("服务器列表文件无法读取，本次修改未保存。", _loadError);
+            }
             var replaced = false;
             for (var i = 0; i < items.Count; i++) {
                 if (string.Equals(items[i].Id, value.Id, StringComparison.Ordinal)) {
@@ -163,6 +172,9 @@ namespace BrivoLio.Windows {
 
         public void Delete(string id) {
             var items = Load();
+            if (_loadError != null) {
+                throw new IOException("服务器列表文件无法读取，本次修改未保存。", _loadError);
+            }
             // Walks backwards so RemoveAt does not shift unvisited items, and removes every entry
             // that shares the Id.
             for (var i = items.Count - 1; i >= 0; i--) {

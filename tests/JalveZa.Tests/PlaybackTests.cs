@@ -123,6 +123,11 @@ namespace BrivoLio.Windows.Tests
 
                 Assert.InRange(session.Player.Duration, 2.9, 3.1);
                 Assert.True(session.Player.HasVideo);
+
+                // A source loaded with no headers must not carry the previous source's Authorization line.
+                session.Player.Load(_media.UrlOf("My Videos/clip.mp4"), null);
+                WaitUntil(() => session.EndFiles == 2, "the source with no headers is refused");
+                Assert.False(session.Player.HasVideo);
             }
         }
 

@@ -41,13 +41,16 @@ namespace BrivoLio.Windows.Tests
         }
 
         [Fact]
-        public void CorruptServersJsonLoadsAsEmptyList()
+        public void CorruptServersJsonLoadsAsEmptyListAndIsNotOverwritten()
         {
             var store = new ServerStore();
             Directory.CreateDirectory(TestProfile.AppFolder);
             File.WriteAllText(store.FilePath, "[{\"id\": \"broken\"");
 
             Assert.Empty(new ServerStore().Load());
+            Assert.Throws<IOException>(() => store.Upsert(new Server { Id = "new", Name = "NAS", Url = "http://nas.local/" }));
+            Assert.Throws<IOException>(() => store.Delete("broken"));
+            Assert.Equal("[{\"id\": \"broken\"", File.ReadAllText(store.FilePath));
         }
 
         [Fact]

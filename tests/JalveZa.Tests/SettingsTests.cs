@@ -41,6 +41,15 @@ namespace BrivoLio.Windows.Tests
                 Assert.False(handler.Proxy.IsBypassed(new Uri("http://media.example.com/dav/")));
                 Assert.Equal(new Uri("http://proxy.example:8080/"), handler.Proxy.GetProxy(new Uri("http://media.example.com/dav/")));
 
+                // A port typed into the host field, or a bare IPv6 address, still makes a proxy address.
+                Assert.Null(ProxySettings.Save(ProxyMode.Manual, "127.0.0.1:7890", 7890, "", "", true));
+                Assert.Equal("手动代理 http://127.0.0.1:7890/", ProxySettings.Describe());
+                Assert.Null(ProxySettings.Save(ProxyMode.Manual, "::1", 7890, "", "", false));
+                Assert.Equal("http://[::1]:7890", ProxySettings.ResolveHttpProxy("http://media.example.com/a.mkv"));
+                var ipv6 = new HttpClientHandler();
+                ProxySettings.Configure(ipv6);
+                Assert.Equal(new Uri("http://[::1]:7890/"), ipv6.Proxy.GetProxy(new Uri("http://media.example.com/dav/")));
+
                 Assert.Null(ProxySettings.Save(ProxyMode.Direct, "proxy.example", 8080, "", "", true));
                 Assert.Equal("", ProxySettings.ResolveHttpProxy("http://media.example.com/a.mkv"));
                 var direct = new HttpClientHandler();
