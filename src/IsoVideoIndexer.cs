@@ -370,8 +370,8 @@ namespace BrivoLio.Windows
             long logicalVolumePartitionReference = -1;
             int fileSetPartitionReference = -1;
 
-            // The volume descriptor sequence read is capped at 4 MiB.
-            long vdsBytes = Math.Min(vdsLength * 2048L, 4 * 1024 * 1024);
+            // The anchor gives the sequence length in bytes; the read is capped at 4 MiB.
+            long vdsBytes = Math.Min(vdsLength, 4 * 1024 * 1024);
             for (long done = 0; done < vdsBytes; done += 2048)
             {
                 byte[] descriptor = _reader.Read(vdsStart * 2048L + done, SectorSize);
@@ -926,14 +926,15 @@ namespace BrivoLio.Windows
                 int allocationExtentType = 0;
                 if (descriptorLength == 8)
                 {
-                    // The top two bits of a length word are the extent type. Only the 20-byte form
-                    // keeps them, so short and long extents are always treated as recorded.
+                    // The top two bits of a length word are the extent type, in every form.
                     length = U32Le(data, offset) & 0x3FFFFFFF;
+                    allocationExtentType = (int)(U32Le(data, offset) >> 30);
                     blockLocation = U32Le(data, offset + 4);
                 }
                 else if (descriptorLength == 16)
                 {
                     length = U32Le(data, offset) & 0x3FFFFFFF;
+                    allocationExtentType = (int)(U32Le(data, offset) >> 30);
                     blockLocation = U32Le(data, offset + 4);
                     partition = U16Le(data, offset + 8);
                 }

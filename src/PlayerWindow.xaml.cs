@@ -61,7 +61,7 @@ namespace BrivoLio.Windows {
         private bool _fullscreen;
         private WindowState _previousState;
         private WindowStyle _previousStyle;
-        private string _currentAspect = "自动";
+        private string _currentAspect = "自动（原始比例）";
         private string _currentScale = "适应窗口";
 
         public PlayerWindow(string source, string title) : this(source, title, null, -1, null) { }
@@ -709,7 +709,7 @@ namespace BrivoLio.Windows {
             menu.Items.Add(scaleMenu);
             menu.Items.Add(new Separator());
             menu.Items.Add(BuildMenuItem("重置画面", null, delegate {
-                _currentAspect = "自动"; _currentScale = "适应窗口";
+                _currentAspect = "自动（原始比例）"; _currentScale = "适应窗口";
                 if (_player != null) { _player.SetVideoAspect("no"); _player.SetKeepAspect(true); _player.SetPanscan(0); }
                 UpdateAspectTooltip();
             }, true));
