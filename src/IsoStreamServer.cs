@@ -352,7 +352,7 @@ namespace BrivoLio.Windows
                     ProxySettings.Configure(handler);
                     _httpClient = new HttpClient(handler);
                     _httpClient.Timeout = TimeSpan.FromSeconds(40);
-                    _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("JalveZa/0.1 (Windows; libmpv)");
+                    _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(WebDavClient.UserAgent);
                     _reader = new HttpRangeReader(_httpClient, _source, _authorization, _knownSize);
                 }
 

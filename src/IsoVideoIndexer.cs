@@ -347,7 +347,7 @@ namespace BrivoLio.Windows
 
             AppendDebug("UDF Anchor: 扇区 " + anchor + "\n");
 
-            byte[] anchorData = _reader.Read(anchor * 2048L, 512);
+            byte[] anchorData = _reader.Read(anchor * SectorSize, 512);
             if (anchorData.Length < 24 || U16Le(anchorData, 0) != 2)
             {
                 AppendDebug("UDF Anchor 无效\n");
@@ -372,9 +372,9 @@ namespace BrivoLio.Windows
 
             // The anchor gives the sequence length in bytes; the read is capped at 4 MiB.
             long vdsBytes = Math.Min(vdsLength, 4 * 1024 * 1024);
-            for (long done = 0; done < vdsBytes; done += 2048)
+            for (long done = 0; done < vdsBytes; done += SectorSize)
             {
-                byte[] descriptor = _reader.Read(vdsStart * 2048L + done, SectorSize);
+                byte[] descriptor = _reader.Read(vdsStart * SectorSize + done, SectorSize);
                 if (descriptor.Length < 16)
                 {
                     break;
@@ -543,34 +543,34 @@ namespace BrivoLio.Windows
 
         private void LoadMetadataPartitions()
         {
-            foreach (Partition subject in _partitions)
+            foreach (Partition partition in _partitions)
             {
-                if (subject.Kind != Partition.TypeMetadata)
+                if (partition.Kind != Partition.TypeMetadata)
                 {
                     continue;
                 }
 
                 // The metadata file lives in the physical partition with the same number. If there
                 // is none, it falls back to the first bound physical partition.
-                int physicalReference = FindPhysicalPartition(subject.Number);
+                int physicalReference = FindPhysicalPartition(partition.Number);
                 if (physicalReference < 0)
                 {
                     continue;
                 }
 
-                UdfEntry metadata = ReadUdfEntry(physicalReference, subject.MetadataFileLocation);
+                UdfEntry metadata = ReadUdfEntry(physicalReference, partition.MetadataFileLocation);
                 // If the main metadata file is unreadable or empty, its mirror copy is tried.
                 if (metadata == null || metadata.Allocations.Count == 0)
                 {
-                    if (subject.MetadataMirrorLocation > 0)
+                    if (partition.MetadataMirrorLocation > 0)
                     {
-                        metadata = ReadUdfEntry(physicalReference, subject.MetadataMirrorLocation);
+                        metadata = ReadUdfEntry(physicalReference, partition.MetadataMirrorLocation);
                     }
                 }
 
                 if (metadata != null && metadata.Allocations.Count > 0)
                 {
-                    subject.MetadataRuns = BuildMetadataRuns(metadata);
+                    partition.MetadataRuns = BuildMetadataRuns(metadata);
                 }
             }
         }
@@ -725,7 +725,7 @@ namespace BrivoLio.Windows
 
         private long FindAnchor(long imageSize)
         {
-            long lastSector = imageSize / 2048L - 1;
+            long lastSector = imageSize / SectorSize - 1;
             // The anchor is probed at sector 256, then 32, then near and at the image end. The
             // first hit with tag 2 wins. Negative candidates from small images are skipped.
             long[] candidates = new long[] { 256L, 32L, lastSector - 256L, lastSector };
@@ -736,7 +736,7 @@ namespace BrivoLio.Windows
                     continue;
                 }
 
-                byte[] data = _reader.Read(candidate * 2048L, 16);
+                byte[] data = _reader.Read(candidate * SectorSize, 16);
                 if (data.Length >= 16 && U16Le(data, 0) == 2)
                 {
                     return candidate;
@@ -1034,7 +1034,7 @@ namespace BrivoLio.Windows
                 }
             }
 
-            size = Math.Min(size, 8 * 1024 * 1024);
+            size = Math.Min(size, MaxDirectoryBytes);
             if (size <= 0)
             {
                 return new byte[0];

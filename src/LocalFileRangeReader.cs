@@ -28,7 +28,7 @@ namespace BrivoLio.Windows
 		{
 			return new byte[0];
 		}
-		int readLength = ((int)Math.Min(((long)(length)), (_size - offset)));
+		int readLength = ((int)Math.Min(length, (_size - offset)));
 		byte[] buffer = new byte[readLength];
 		// Seek and Read share one stream position, so they must run under the lock together.
 		lock (_sync) {

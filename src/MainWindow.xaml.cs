@@ -26,7 +26,7 @@ namespace BrivoLio.Windows
             ServerList.ItemsSource = _servers;
             // The list is first filled on Loaded, so the empty-state panel is decided only after
             // the window exists.
-            Loaded += (e, x) => RefreshServers();
+            Loaded += (_, __) => RefreshServers();
         }
 
         private void UpdateTitle()
@@ -76,7 +76,7 @@ namespace BrivoLio.Windows
                 player.Owner = this;
                 // The main window is hidden while a player is open and comes back only when that
                 // player closes, so only one of them is on screen at a time.
-                player.Closed += (cv, x) => { Show(); Activate(); };
+                player.Closed += (_, __) => { Show(); Activate(); };
                 Hide();
                 player.Show();
             }
@@ -155,7 +155,7 @@ namespace BrivoLio.Windows
             BrowserWindow browser = new BrowserWindow(server);
             browser.Owner = this;
             // As with local playback, the main window returns when the browser closes.
-            browser.Closed += (e, x) => { Show(); Activate(); };
+            browser.Closed += (_, __) => { Show(); Activate(); };
             Hide();
             browser.Show();
         }

@@ -108,11 +108,7 @@ namespace BrivoLio.Windows
         /// </summary>
         public double Bitrate
         {
-            get
-            {
-                double v = GetNumberString("video-bitrate");
-                return v;
-            }
+            get { return GetNumberString("video-bitrate"); }
         }
 
         public string MediaTitle

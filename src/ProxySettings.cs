@@ -270,7 +270,7 @@ namespace BrivoLio.Windows {
 
         private static void Apply(ProxyConfig config) {
             // Unknown stored numbers fall back to Direct instead of failing.
-            Mode = config.Mode == 1 ? ProxyMode.System : config.Mode == 2 ? ProxyMode.Manual : ProxyMode.Direct;
+            Mode = config.Mode == (int)ProxyMode.System ? ProxyMode.System : config.Mode == (int)ProxyMode.Manual ? ProxyMode.Manual : ProxyMode.Direct;
             Host = string.IsNullOrWhiteSpace(config.Host) ? "127.0.0.1" : NormalizeHost(config.Host);
             // An out-of-range stored port is replaced with the 7890 default.
             Port = config.Port >= 1 && config.Port <= 65535 ? config.Port : 7890;
