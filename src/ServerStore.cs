@@ -145,6 +145,16 @@ namespace BrivoLio.Windows {
             return null;
         }
 
+        // Upsert and Delete load through here, so neither writes a list that lacks the stored
+        // servers when the file could not be read.
+        private List<Server> LoadForChange() {
+            var items = Load();
+            if (_loadError != null) {
+                throw new IOException("服务器列表文件无法读取，本次修改未保存。", _loadError);
+            }
+            return items;
+        }
+
         /// <summary>
         /// 按 id 覆盖；不存在时追加。同时用于「新增」与「编辑」。
         /// </summary>
@@ -152,10 +162,7 @@ namespace BrivoLio.Windows {
             if (value == null) {
                 return;
             }
-            var items = Load();
-            if (_loadError != null) {
-                throw new IOException("服务器列表文件无法读取，本次修改未保存。", _loadError);
-            }
+            var items = LoadForChange();
             var replaced = false;
             for (var i = 0; i < items.Count; i++) {
                 if (string.Equals(items[i].Id, value.Id, StringComparison.Ordinal)) {
@@ -171,10 +178,7 @@ namespace BrivoLio.Windows {
         }
 
         public void Delete(string id) {
-            var items = Load();
-            if (_loadError != null) {
-                throw new IOException("服务器列表文件无法读取，本次修改未保存。", _loadError);
-            }
+            var items = LoadForChange();
             // Walks backwards so RemoveAt does not shift unvisited items, and removes every entry
             // that shares the Id.
             for (var i = items.Count - 1; i >= 0; i--) {
